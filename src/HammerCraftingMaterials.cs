@@ -143,7 +143,7 @@ namespace HammerCraftingMaterials
                 if (outstanding.Count == 0) break;
                 Inventory chest = container.GetInventory();
 
-                bool pulled1 = false;
+                bool chestChanged = false;
                 // Iterate over a snapshot, because entries in outstanding are decremented and
                 // removed inside this loop.
                 foreach (var kvp in outstanding.ToList())
@@ -166,7 +166,7 @@ namespace HammerCraftingMaterials
                     // Items leave the chest before they are added to the player; if AddItem
                     // returns null, the else branch puts the same amount back into the chest.
                     chest.RemoveItem(itemName, toMove, -1, true);
-                    pulled1 = true;
+                    chestChanged = true;
 
                     // AddItem is given the drop prefab name when there is one, and falls back to
                     // the shared item name otherwise.
@@ -190,7 +190,7 @@ namespace HammerCraftingMaterials
                 }
 
                 // Saves only chests that had items removed, so untouched chests are not written.
-                if (pulled1)
+                if (chestChanged)
                     Traverse.Create(container).Method("Save").GetValue();
             }
 
